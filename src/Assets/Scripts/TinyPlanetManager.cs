@@ -233,6 +233,8 @@ public class TinyPlanetManager : MonoBehaviour {
 
         buttonHelp.gameObject.SetActive(false);
         panelHelp.gameObject.SetActive(false);
+        textHelpOrient.gameObject.SetActive(false);
+        textHelpGraph.gameObject.SetActive(false);
 
         UpdateCircles();
 
@@ -649,7 +651,7 @@ public class TinyPlanetManager : MonoBehaviour {
                     }
                     lock(this) 
                     {
-                        if (!bDirty) {
+                        if (!bDirty && !bWaitForLoad) {
                             bHiResReady = true;
                         }
                     }
