@@ -44,7 +44,7 @@ public static class Scene {
 
     // the graph stands at (40, 160)-(840, 560) of the screen; the picture is placed by the manager
     public static void Build() {
-        Player.Load();
+        Player.Unload();
         var panel = (RectTransform)UI("Panel", null, 0, 0, Width, Height).transform;
         Player.roots.Add(panel.gameObject);
 
@@ -162,6 +162,6 @@ public static class Program {
             Scene.Run();
             Console.WriteLine(Scene.ScreenLine());
         }
-        Environment.Exit(0);
+        Player.Unload();
     }
 }

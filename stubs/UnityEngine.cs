@@ -255,8 +255,8 @@ namespace UnityEngine {
         }
     }
 
-    // The frame loop that Unity runs: OnEnable/OnDisable, Start in the order the behaviours were made, Update,
-    // coroutines, and the press and release of the pointer.
+    // The frame loop that Unity runs: OnEnable/OnDisable, OnDestroy, Start in the order the behaviours were made,
+    // Update, coroutines, and the press and release of the pointer.
     public static class Player {
         public static readonly List<GameObject> roots = new List<GameObject>();
         internal static readonly List<IEnumerator> routines = new List<IEnumerator>();
@@ -275,9 +275,10 @@ namespace UnityEngine {
         static void Call(MonoBehaviour b, string method) =>
             b.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(b, null);
 
-        // as loading a new scene: the old one stops being
-        public static void Load() {
+        // as quitting or loading a new scene: the old one stops being
+        public static void Unload() {
             live.ForEach(b => Call(b, "OnDisable"));
+            live.ForEach(b => Call(b, "OnDestroy"));
             live.Clear();
             roots.Clear();
             routines.Clear();

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -54,6 +55,21 @@ public class TinyPlanetTests {
     }
 
     static bool IsGround(byte[] picture, int x, int y) => picture[3 * (y * 1024 + x) + 1] > 200 && picture[3 * (y * 1024 + x) + 2] < 50;
+
+    [Fact]
+    public void TheStartEndsWhenItsInputEnds() {
+        var start = new ProcessStartInfo("dotnet", typeof(Scene).Assembly.Location) { RedirectStandardInput = true, RedirectStandardOutput = true };
+        using (Process process = Process.Start(start)) {
+            process.StandardInput.WriteLine("click Help");
+            process.StandardInput.Close();
+            bool ended = process.WaitForExit(20000);
+            if (!ended) {
+                process.Kill();
+            }
+            Assert.True(ended);
+            Assert.Equal(MainButtons + "\n" + MainButtons + "\n", process.StandardOutput.ReadToEnd());
+        }
+    }
 
     [Fact]
     public void SaveRightAfterOpenWritesThePlanetOfTheNewPanorama() {

@@ -102,6 +102,7 @@ public class TinyPlanetManager : MonoBehaviour {
     private bool bReadyForSave;
     private bool bWaitForLoad;
     private bool bLoadOk;
+    private bool bQuit;
 
     float lockedZoom;
     float lockedRotate;
@@ -155,6 +156,11 @@ public class TinyPlanetManager : MonoBehaviour {
     {
             NativeToolkit.OnImagePicked -= OnImageLoad;
             NativeToolkit.OnImageSaved -= ImageSaved;
+    }
+
+    void OnDestroy()
+    {
+            bQuit = true;
     }
 
     // Update is called once per frame
@@ -590,7 +596,7 @@ public class TinyPlanetManager : MonoBehaviour {
     }
 
     private void RedrawWhenDirty() {
-        while(true) {
+        while(!bQuit) {
             while (bWaitForLoad) {
                 bLoadOk = true;
                 Thread.Sleep(50);
