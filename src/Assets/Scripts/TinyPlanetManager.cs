@@ -548,7 +548,7 @@ public class TinyPlanetManager : MonoBehaviour {
             }
             circles.Clear();
             for (int i=0; i<graphScript.points.Count; ++i) {
-                Transform t = (Transform)Instantiate(circlePrefab, Vector3.zero, Quaternion.identity);
+                Transform t = Instantiate(circlePrefab, Vector3.zero, Quaternion.identity);
                 t.SetParent(target.transform);
                 t.GetComponent<RectTransform>().localScale = new Vector3(1,1,1);
                 t.GetComponent<UICircleBorder>().color = graphScript.pointColors[i % graphScript.pointColors.Length];
@@ -591,8 +591,7 @@ public class TinyPlanetManager : MonoBehaviour {
         float cos = Mathf.Cos(longitude);
         float sin = Mathf.Sin(longitude);
         float delta = (cos*shapeSin + sin*shapeCos) / shapeSin;
-        float temp1 = delta - 1;
-        return 1 + temp1*shapeMagnitude;
+        return 1 + (delta - 1)*shapeMagnitude;
     }
 
     private void RedrawWhenDirty() {
@@ -639,7 +638,7 @@ public class TinyPlanetManager : MonoBehaviour {
                         for (int x=0; x<hiResWidth; ++x) {
                             Vector3 sample = Vector3.zero;
                             for (int s=0; s<aaSamples.Length; ++s) {
-                                Color c = getSampleAt(x + aaSamples[s].x, y + +aaSamples[s].y, hiResWidth, hiResHeight);
+                                Color c = getSampleAt(x + aaSamples[s].x, y + aaSamples[s].y, hiResWidth, hiResHeight);
                                 sample.x += c.r;
                                 sample.y += c.g;
                                 sample.z += c.b;                                
