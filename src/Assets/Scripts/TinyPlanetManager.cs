@@ -519,10 +519,10 @@ public class TinyPlanetManager : MonoBehaviour {
         if (ySize == 0) {
             vy = new Vector3(1,0,0);
         } else {
-            float doubleSize = Mathf.Sqrt(ySize);
-            vy.x = vy.x/doubleSize;
-            vy.y = vy.y/doubleSize;
-            vy.z = vy.z/doubleSize;
+            float yLength = Mathf.Sqrt(ySize);
+            vy.x = vy.x/yLength;
+            vy.y = vy.y/yLength;
+            vy.z = vy.z/yLength;
         }
         vx = Vector3.Cross (vy, vz);               
         matrix[0] = vx.x;

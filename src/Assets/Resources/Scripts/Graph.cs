@@ -201,7 +201,7 @@ public class Graph : MonoBehaviour, IPointerDownHandler, IPointerUpHandler {
         */
         if (selectedIndex == -1) {
             int segmentIndex = -1;
-            float closestDistance2 = 99999;
+            float closestSegmentDistance = 99999;
             for (int i = 0; i < points.Count - 1; i++) {
                 Vector2 a = PointToCanvas(i);
                 Vector2 b = PointToCanvas(i + 1);
@@ -212,9 +212,9 @@ public class Graph : MonoBehaviour, IPointerDownHandler, IPointerUpHandler {
                 }
                 Vector2 projection = new Vector2(a.x + t*(b.x - a.x), a.y + t * (b.y - a.y));
                 float currDist = (mousePos - projection).magnitude;
-                if (currDist <= CLICK_TOLERANCE && currDist < closestDistance2) {
+                if (currDist <= CLICK_TOLERANCE && currDist < closestSegmentDistance) {
                     segmentIndex = i;
-                    closestDistance2 = currDist;
+                    closestSegmentDistance = currDist;
                 }
             }
             if (segmentIndex != -1) {
